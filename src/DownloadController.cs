@@ -270,6 +270,10 @@ namespace EftUpdateAgent
                         }
 
                     }
+                    else
+                    {
+                        throw new Exception(CFileOper.GetResValueByName<string>("SoftWareChineseName") + "：" + f.File_name + "\n" + nowFile + "文件丢失，请重新下载安装。");
+                    }
                 }
 
                 if (this._setupType == SetupTypes.Install)
@@ -603,6 +607,10 @@ namespace EftUpdateAgent
                         result = HttpUtil.DownloadFile(url, saveFile, 0);
 
                     Console.WriteLine("下载结果：" + result);
+                    if (!result)
+                    {
+                        continue;
+                    }
 
                     if (this.IsZipFile(saveFile))
                     {
@@ -682,6 +690,7 @@ namespace EftUpdateAgent
             tempInfo.Host_address = HttpUtil.DEFAULT_SERVER;
 
             //此处将默认的服务地址加入到升级服务器列表的开头处
+            _etaxServer.RemoveAll(s => s.Host_address == tempInfo.Host_address);
             _etaxServer.Insert(0, tempInfo);
             //轮循
             foreach (Host_Info server in this._etaxServer)
@@ -753,6 +762,14 @@ namespace EftUpdateAgent
                         }
                     }
                 }
+                else
+                {
+                    throw new Exception("无法解析服务器返回的软件文件列表。");
+                }
+            }
+            else
+            {
+                throw new Exception("服务器返回错误，错误代码：" + ccTxResult.Code);
             }
         }
 

@@ -98,14 +98,14 @@ namespace EftUpdateAgent.Tests
             lock (ServerLog) return ServerLog.Where(l => l.StartsWith("GET ")).ToArray();
         }
 
-        public string[] ConfiguredFiles()
+        public string[] ConfiguredValues(string table, string column)
         {
             DataSet dataSet = new DataSet();
             using (Stream stream = VersionConfigHelper.GetContentsAES(Path.Combine(Soft, "config", "VersionConfig.xml")))
             {
                 dataSet.ReadXml(stream);
             }
-            return dataSet.Tables["File"].Rows.Cast<DataRow>().Select(r => (string)r["name"]).OrderBy(n => n).ToArray();
+            return dataSet.Tables[table].Rows.Cast<DataRow>().Select(r => (string)r[column]).OrderBy(n => n).ToArray();
         }
 
         public string StartedWith()

@@ -51,7 +51,7 @@ namespace EftUpdateAgent.Tests
             Assert.Equal("sub", File.ReadAllText(Path.Combine(_run.Soft, "lib", "sub.txt")));
             Assert.Equal("inner", File.ReadAllText(Path.Combine(_run.Soft, "lib", "data.txt")));
             Assert.False(File.Exists(Path.Combine(_run.Soft, "lib", "data.zip")));
-            Assert.Equal(new[] { "lib/data.zip", "lib/sub.txt", "norriria.exe", "readme.txt" }, _run.ConfiguredFiles());
+            Assert.Equal(new[] { "lib/data.zip", "lib/sub.txt", "norriria.exe", "readme.txt" }, _run.ConfiguredValues("File", "name"));
             Assert.Equal("1 private", _run.StartedWith());
         }
 
@@ -69,6 +69,7 @@ namespace EftUpdateAgent.Tests
             Assert.Equal(new[] { "GET /wwpc/readme.txt" }, _run.GetRequests().Skip(before).Select(r => r.Split(' ')[0] + " " + r.Split(' ')[2]));
             Assert.Equal("hello again", File.ReadAllText(Path.Combine(_run.Soft, "readme.txt")));
             Assert.Equal("1 private", _run.StartedWith());
+            Assert.Single(_run.ConfiguredValues("ETaxServer", "url"));
         }
 
         [Fact]
@@ -84,6 +85,16 @@ namespace EftUpdateAgent.Tests
             Assert.Equal("other platform", File.ReadAllText(Path.Combine(_run.Soft, "other.txt")));
             Assert.False(File.Exists(Path.Combine(_run.Soft, "readme.txt")));
             Assert.Equal("1 internal", _run.StartedWith());
+        }
+
+        [Fact]
+        public void ServiceErrorCodeEndsInFailedBox()
+        {
+            _run.StartServer();
+
+            _run.Run("update private");
+
+            Assert.Equal(new[] { "更新失败" }, _run.ClosedBoxes);
         }
 
         [Fact]
