@@ -165,7 +165,7 @@ namespace EftUpdateAgent
 
                 #region Download
 
-                float fCurrDownloded = 0.2f;
+                float fCurrDownloaded = 0.2f;
                 int proValue = 0;
 
                 bool isFinished = false;
@@ -177,8 +177,8 @@ namespace EftUpdateAgent
                 foreach (Etax_File f in this._downloadFiles)
                 {
                     #region report progress
-                    proValue = (int)((fCurrDownloded / this._downloadFiles.Count) * 100);
-                    fCurrDownloded = fCurrDownloded + 1;
+                    proValue = (int)((fCurrDownloaded / this._downloadFiles.Count) * 100);
+                    fCurrDownloaded = fCurrDownloaded + 1;
 
                     _bkWorker.ReportProgress(
                         proValue,
@@ -307,10 +307,10 @@ namespace EftUpdateAgent
                 string deskLinkFileToName = System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory) + "\\" + CFileOper.GetResValueByName<string>("SoftWareShortcutName") + ".lnk";
                 if (System.IO.File.Exists(deskLinkFileFromName))
                 {
-                    Shortcut curSortcut = new Shortcut();
-                    curSortcut.Load(deskLinkFileFromName);
+                    Shortcut curShortcut = new Shortcut();
+                    curShortcut.Load(deskLinkFileFromName);
                     string softwareExeFile = System.IO.Path.Combine(SetupController.SetupFolder, CFileOper.GetResValueByName<string>("SoftWareIconName") + ".exe");
-                    if (curSortcut.Path.ToLower() == softwareExeFile.ToLower())
+                    if (curShortcut.Path.ToLower() == softwareExeFile.ToLower())
                     {
                         System.IO.File.Move(deskLinkFileFromName, deskLinkFileToName);
                         MessageBox.Show("现对软件名称做如下调整：\n原名称：syrolor(企业版)\n新名称：" +
@@ -389,7 +389,7 @@ namespace EftUpdateAgent
         }
         #endregion
 
-        #region private mehtods
+        #region private methods
 
         /// <summary>
         /// 随机创建一个目录
@@ -596,7 +596,7 @@ namespace EftUpdateAgent
                     url = fileserver.Host_address + "/" + etaxFile.File_uri;
 
                     Console.WriteLine("下载前先删除原文件：" + saveFile);
-                    DeleteFileWithouException(saveFile);
+                    DeleteFileWithoutException(saveFile);
 
                     Console.WriteLine("开始下载文件：" + url);
 
@@ -618,7 +618,7 @@ namespace EftUpdateAgent
                         Console.WriteLine("开始解压文件：" + saveFile);
                         ZipClass.UnZip(unzip);
                         Console.WriteLine("解压缩完成，再删除源文件：" + saveFile);
-                        DeleteFileWithouException(saveFile);
+                        DeleteFileWithoutException(saveFile);
                     }
 
                     return true;
@@ -637,11 +637,11 @@ namespace EftUpdateAgent
         /// 删除文件，不抛异常.
         /// </summary>
         /// <param name="fileFullName">文件绝对路径</param>
-        private void DeleteFileWithouException(string fileFullName)
+        private void DeleteFileWithoutException(string fileFullName)
         {
             try
             {
-                Console.WriteLine("DeleteFileWithouException:" + fileFullName);
+                Console.WriteLine("DeleteFileWithoutException:" + fileFullName);
                 if (File.Exists(fileFullName))
                 {
                     File.Delete(fileFullName);
@@ -649,7 +649,7 @@ namespace EftUpdateAgent
             }
             catch (Exception ex)
             {
-                Console.WriteLine("DeleteFileWithouException Error:" + ex.Message);
+                Console.WriteLine("DeleteFileWithoutException Error:" + ex.Message);
                 Console.WriteLine(ex.Message);
             }
         }
@@ -804,7 +804,7 @@ namespace EftUpdateAgent
                 return;
             }
 
-            DataTable filesTale = dataSet.Tables["File"];
+            DataTable filesTable = dataSet.Tables["File"];
             string name = string.Empty;
             string version = string.Empty;
             string strFilter = string.Empty;
@@ -816,7 +816,7 @@ namespace EftUpdateAgent
                     strFilter = string.Format("name='{0}' and version='{1}'",
                         (f.File_name ?? string.Empty).Replace("'", "''"),
                         (f.File_version ?? string.Empty).Replace("'", "''"));
-                    dataRows = filesTale.Select(strFilter);
+                    dataRows = filesTable.Select(strFilter);
                     if (dataRows == null || dataRows.Length == 0)
                     {
                         _downloadFiles.Add(f);
