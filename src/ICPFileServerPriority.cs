@@ -7,7 +7,7 @@ namespace EftUpdateAgent
     class ICPFileServerPriority : IComparer<Host_Info>
     {
 
-        #region IComparer<FileServer> 成员
+        #region IComparer<Host_Info> 成员
 
         public int Compare(Host_Info x, Host_Info y)
         {
