@@ -514,7 +514,6 @@ namespace EftUpdateAgent
         private string GetUpdateSoftFileInfoPostData()
         {
             string platform = GetSoftPlatform();
-            string result = "";
             StringBuilder sb = XmlMsgBuilder.getXmlHead(
                 "com.jalbeza.hlwdsj.application.zhglptUpdate.handler.UpdateHandler",
                 "UpdateFileInfo", "");
@@ -541,8 +540,7 @@ namespace EftUpdateAgent
             sb.Append("<platform>" + platform + "</platform>");
             sb.Append("</QueryPara>");
             sb.Append("</ClientMsg>");
-            result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -721,8 +719,6 @@ namespace EftUpdateAgent
         /// <returns></returns>
         private void GetServerRequestInfo()
         {
-            List<Etax_File> serverfiles = new List<Etax_File>();
-
             CBaseResponseResult ccTxResult = RoundPostData();
             if (ccTxResult == null)
             {
@@ -752,7 +748,6 @@ namespace EftUpdateAgent
                     CompareVersion(this._serverFiles);
                     List<object> downfileserver = XmlValueReader.fetchObject(parser.getDoc(), new Host_Info(), "File_Host", "Host_Info");
                     Host_Info hostinfo = new Host_Info();
-                    string addr = string.Empty;
                     foreach (object obj in downfileserver)
                     {
                         if (obj is Host_Info)
@@ -805,8 +800,6 @@ namespace EftUpdateAgent
             }
 
             DataTable filesTable = dataSet.Tables["File"];
-            string name = string.Empty;
-            string version = string.Empty;
             string strFilter = string.Empty;
             DataRow[] dataRows = null;
             foreach (Etax_File f in serverFiles)
