@@ -42,7 +42,7 @@ namespace EftUpdateAgent.BaseUtils
         /// <param name="timeout">超时毫秒数，0为不限</param>
         internal static bool DownloadFile(string url, string saveFile, int timeout)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            WebRequest request = WebRequest.Create(url);
             request.Timeout = timeout > 0 ? timeout : Timeout.Infinite;
             using (WebResponse response = request.GetResponse())
             using (Stream input = response.GetResponseStream())
@@ -59,7 +59,7 @@ namespace EftUpdateAgent.BaseUtils
         internal static CBaseResponseResult HttpPostResultBase(string url, string postData, Encoding encoding)
         {
             byte[] data = encoding.GetBytes(postData);
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            WebRequest request = WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "text/xml; charset=" + encoding.WebName;
             using (Stream stream = request.GetRequestStream())
